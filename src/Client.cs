@@ -193,21 +193,21 @@ namespace Ixledor.DriverDbClient
 			int[] cpuid = Ixledor.Library.Cpu.CpuID(1);
 			if (cpuid.Length == 4)
 			{
-				int statfamily = ((statcpuid[1] & 0xf00) >> 8);
-				int statextendedFamily = ((statcpuid[1] & 0xf00000) >> 20);
-				int statmodel = ((statcpuid[1] & 0xf0) >> 4);
-				int statextendedModel = ((statcpuid[1] & 0xf0000) >> 16);
+				int statfamily = ((cpuid[0] & 0xf00) >> 8);
+				int statextendedFamily = ((cpuid[0] & 0xf00000) >> 20);
+				int statmodel = ((cpuid[0] & 0xf0) >> 4);
+				int statextendedModel = ((cpuid[0] & 0xf0000) >> 16);
 				if (!amd || statfamily == 15)
 				{
-					cpumodel = String.Format("{0:X4}", statmodel + (statextendedFamily << 4));
-					cpufamily = String.Format("{0:X4}", statfamily + (statextendedModel << 4));
+					cpumodel = String.Format("{0:X4}", statmodel + (statextendedModel << 4));
+					cpufamily = String.Format("{0:X4}", statfamily + statextendedFamily);
 				}
 				else
 				{
 					cpumodel = String.Format("{0:X4}", statmodel);
 					cpufamily = String.Format("{0:X4}", statfamily);
 				}
-				cpustepping = String.Format("{0:X1}", statcpuid[1] & 0xf);
+				cpustepping = String.Format("{0:X1}", cpuid[0] & 0xf);
 			}
 			cpubits = Ixledor.Library.OS.Is64BitOperatingSystem ? "1" : "0";
 			sys.mfg = Ixledor.Library.Registry.ReadString(Registry.LocalMachine, "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\OEMInformation", "Manufacturer");

@@ -85,7 +85,7 @@ namespace Ixledor.DriverDbClient
             if (DoNotTrack())
                 return true;
 
-            AmazonSQS sqs = Amazon.AWSClientFactory.CreateAmazonSQSClient(AWSAccessKey, AWSSecretKey);
+            IAmazonSQS sqs = Amazon.AWSClientFactory.CreateAmazonSQSClient(AWSAccessKey, AWSSecretKey);
 
             string queueUrl = null;
             try
@@ -95,11 +95,11 @@ namespace Ixledor.DriverDbClient
                 ListQueuesResponse listQueuesResponse = sqs.ListQueues(listQueuesRequest);
 
                 log.Debug("Printing list of Amazon SQS queues.\n");
-                if (listQueuesResponse.IsSetListQueuesResult())
+                if (listQueuesResponse.ListQueuesResult != null)
                 {
                     ListQueuesResult listQueuesResult = listQueuesResponse.ListQueuesResult;
 
-                    foreach (string queueURL in listQueuesResult.QueueUrl)
+                    foreach (string queueURL in listQueuesResult.QueueUrls)
                     {
                         log.Debug("  QueueUrl: " + queueURL);
                         if (queueURL.Contains("DDB"))

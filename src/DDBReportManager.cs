@@ -135,9 +135,9 @@ namespace Ixledor.DriverDbClient
 
         //==================================
 
-        public static void AddSuccessfulStart()
+        public static Thread AddSuccessfulStart()
         {
-            Self.addSuccessfulStart(getFirstHNGuid());
+            return Self.addSuccessfulStart(getFirstHNGuid());
         }
 
         private static string getFirstHNGuid()
@@ -160,22 +160,22 @@ namespace Ixledor.DriverDbClient
             return "00000000-0000-0000-0000-000000000000";
         }
 
-        public static void AddSuccessfulStart(string adapterGuid)
+        public static Thread AddSuccessfulStart(string adapterGuid)
         {
-            Self.addSuccessfulStart(adapterGuid);
+            return Self.addSuccessfulStart(adapterGuid);
         }
 
-        public static void AddErrorStart(uint errorCode)
+        public static Thread AddErrorStart(uint errorCode)
         {
-            Self.addErrorStart(getFirstHNGuid(), errorCode);
+            return Self.addErrorStart(getFirstHNGuid(), errorCode);
         }
 
-        public static void AddErrorStart(string adapterGuid, uint errorCode)
+        public static Thread AddErrorStart(string adapterGuid, uint errorCode)
         {
-            Self.addErrorStart(adapterGuid, errorCode);
+            return Self.addErrorStart(adapterGuid, errorCode);
         }
 
-        private void addSuccessfulStart(string adapterGuid)
+        private Thread addSuccessfulStart(string adapterGuid)
         {
             var t = new Thread(new ThreadStart(() =>
                 {
@@ -198,9 +198,10 @@ namespace Ixledor.DriverDbClient
             t.IsBackground = true;
             t.Name = "DDBAddSuccess";
             t.Start();
+            return t;
         }
 
-        private void addErrorStart(string adapterGuid, uint errorCode)
+        private Thread addErrorStart(string adapterGuid, uint errorCode)
         {
             var t = new Thread(new ThreadStart(() =>
             {
@@ -224,6 +225,7 @@ namespace Ixledor.DriverDbClient
             t.IsBackground = true;
             t.Name = "DDBAddError";
             t.Start();
+            return t;
         }
 
         private void checkShouldReport()
