@@ -4,7 +4,6 @@ using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
 using System.Text;
-using System.Threading;
 using System.Xml.Linq;
 using System.Xml.Serialization;
 using Amazon.SQS;
@@ -60,8 +59,9 @@ public class ReportTests
 		Saved(6);
 		DDBReportManager.AddSuccessfulStart().Join();
 		Assert.Empty(Messages());
-		reportData report = Save().reports.Last();
-		Assert.Equal(2, Save().reports.Count);
+		var reports = Save().reports;
+		Assert.Equal(2, reports.Count);
+		reportData report = reports.Last();
 		Assert.Equal(new[] { @"PCI\VEN_8086&DEV_4238", "13.2.0.0", "Acme", "virtualbox anyconnect ", " KB2534111 KB2639308" },
 			new[] { report.dev.id, report.drv.version, report.sys.mfg, report.InstalledSoftware, report.OSPatches });
 	}
