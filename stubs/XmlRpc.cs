@@ -50,7 +50,6 @@ namespace CookComputing.XmlRpc
 
 		private class Fault
 		{
-			public int faultCode;
 			public string faultString;
 		}
 
