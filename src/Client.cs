@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using Microsoft.Win32;
 
 using Ixledor;
@@ -43,12 +44,12 @@ namespace Ixledor.DriverDbClient
 			device ret = null;
 			try
 			{
-                RegistryKey baseKey = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\Class\\{4D36E972-E325-11CE-BFC1-08002BE10318}");
+                using RegistryKey baseKey = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\Class\\{4D36E972-E325-11CE-BFC1-08002BE10318}");
                 foreach (string subName in baseKey.GetSubKeyNames())
 				{
 					try
 					{
-						var key = baseKey.OpenSubKey(subName);
+						using var key = baseKey.OpenSubKey(subName);
 						string ngi = (string)key.GetValue("NetCfgInstanceId");
 						if (Ixledor.Library.Comparators.CompareGuidStrings(ngi, guid))
 						{
@@ -66,6 +67,8 @@ namespace Ixledor.DriverDbClient
 							var w = new NativeWifi.WlanClient();
 							foreach (var wlanIface in w.Interfaces)
 							{
+								if (!Ixledor.Library.Comparators.CompareGuidStrings(wlanIface.InterfaceGuid.ToString(), guid))
+									continue;
 								var ifCap = wlanIface.GetInterfaceCapability();
 								for (int x = 0; x < ifCap.dwNumberOfSupportedPhys && x < ifCap.dot11PhyTypes.Length; x++)
 								{
@@ -125,12 +128,12 @@ namespace Ixledor.DriverDbClient
 			driver ret = null;
 			try
 			{
-                RegistryKey baseKey = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\Class\\{4D36E972-E325-11CE-BFC1-08002BE10318}");
+                using RegistryKey baseKey = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\Class\\{4D36E972-E325-11CE-BFC1-08002BE10318}");
 				foreach (string subName in baseKey.GetSubKeyNames())
 				{
 					try
 					{
-						var key = baseKey.OpenSubKey(subName);
+						using var key = baseKey.OpenSubKey(subName);
 						string ngi = (string)key.GetValue("NetCfgInstanceId");
 						if (Ixledor.Library.Comparators.CompareGuidStrings(ngi, guid))
 						{
@@ -138,14 +141,14 @@ namespace Ixledor.DriverDbClient
 							string vendor = (string)key.GetValue("ProviderName");
 							string provider = (string)key.GetValue("ProviderName");
 							string version = (string)key.GetValue("DriverVersion");
-							DateTime date = DateTime.Parse((string)key.GetValue("DriverDate"));
+							DateTime date = DateTime.Parse((string)key.GetValue("DriverDate"), CultureInfo.InvariantCulture);
 
 							ret = new driver();
 							ret.name = name;
 							ret.vendor = vendor;
 							ret.provider = provider;
 							ret.version = version;
-							ret.date = date.ToString("dd/MM/yyyy");
+							ret.date = date.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture);
 						}
 					}
 					catch (Exception)
@@ -242,8 +245,8 @@ namespace Ixledor.DriverDbClient
 			try
 			{
 				var sQuery = "SELECT * FROM Win32_QuickFixEngineering";
-				var searcher = new System.Management.ManagementObjectSearcher(sQuery);
-				var oReturnCollection = searcher.Get();
+				using var searcher = new System.Management.ManagementObjectSearcher(sQuery);
+				using var oReturnCollection = searcher.Get();
 
 				foreach (System.Management.ManagementObject oReturn in oReturnCollection)
 				{

@@ -24,11 +24,12 @@ namespace System.Management
 		}
 	}
 
-	public class ManagementObjectCollection : List<ManagementObject>
+	public class ManagementObjectCollection : List<ManagementObject>, IDisposable
 	{
+		public void Dispose() { }
 	}
 
-	public class ManagementObjectSearcher
+	public class ManagementObjectSearcher : IDisposable
 	{
 		private readonly string className;
 
@@ -50,5 +51,7 @@ namespace System.Management
 						result.Add(new ManagementObject(fields.Skip(1)));
 			return result;
 		}
+
+		public void Dispose() { }
 	}
 }

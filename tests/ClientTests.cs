@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using Microsoft.Win32;
@@ -7,7 +8,7 @@ using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-// Run by tests/run.sh: the registry is a copy of stubs/registry, the adapter and WMI come from stubs/wifi.txt and stubs/wmi.txt.
+// Run by tests/run.sh: the registry is a copy of stubs/registry, the adapters and WMI come from stubs/wifi.txt and stubs/wmi.txt.
 public class ClientTests
 {
 	const string AdapterGuid = "6b2b5e0a-3c1d-4f7e-9a41-2d8c5f0e7a13";
@@ -20,7 +21,10 @@ public class ClientTests
 		Assert.Equal(@"PCI\VEN_8086&DEV_4238", dev.id);
 		Assert.Equal("Intel(R) Centrino(R) Ultimate-N 6300", dev.name);
 		Assert.Equal("abgnh", dev.caps);
+		var culture = CultureInfo.CurrentCulture;
+		CultureInfo.CurrentCulture = new CultureInfo("de-DE");	// day first, "." between; DriverDate is month first
 		driver drv = Client.GetDriverFor("{" + AdapterGuid.ToUpper() + "}");
+		CultureInfo.CurrentCulture = culture;
 		Assert.Equal(new[] { "Intel(R) Centrino(R) Ultimate-N 6300", "Intel", "Intel", "13.2.0.0", "02/01/2011" }, new[] { drv.name, drv.vendor, drv.provider, drv.version, drv.date });
 		Assert.Null(Client.GetDeviceFor(Guid.NewGuid().ToString()));
 		Assert.Equal(" KB2534111 KB2639308", Client.GetOSPatches());
