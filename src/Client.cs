@@ -85,11 +85,8 @@ namespace Ixledor.DriverDbClient
 									if (ifCap.dot11PhyTypes[x] == NativeWifi.Wlan.Dot11PhyType.IrBaseband)
 										i = true;
 								}
-								if (Ixledor.Library.Comparators.CompareGuidStrings(wlanIface.InterfaceGuid.ToString(), guid))
-								{
-									if (wlanIface.GetHostedNetworkSupport())
-										ah = true;
-								}
+								if (wlanIface.GetHostedNetworkSupport())
+									ah = true;
 							}
 							if (a)
 								caps = caps + "a";
