@@ -170,21 +170,21 @@ namespace Ixledor.DriverDbClient
 			string cpubits = "";
 			bool amd = false;
 
-			int[] statcpuid = Ixledor.Library.Cpu.CpuID(0);
-			if (statcpuid.Length == 4)
+			int[] vendorcpuid = Ixledor.Library.Cpu.CpuID(0);
+			if (vendorcpuid.Length == 4)
 			{
-				cpuvendor += (char)(statcpuid[1] & 0xff);
-				cpuvendor += (char)((statcpuid[1] & 0xff00) >> 8);
-				cpuvendor += (char)((statcpuid[1] & 0xff0000) >> 16);
-				cpuvendor += (char)((statcpuid[1] & 0xff000000) >> 24);
-				cpuvendor += (char)(statcpuid[3] & 0xff);
-				cpuvendor += (char)((statcpuid[3] & 0xff00) >> 8);
-				cpuvendor += (char)((statcpuid[3] & 0xff0000) >> 16);
-				cpuvendor += (char)((statcpuid[3] & 0xff000000) >> 24);
-				cpuvendor += (char)(statcpuid[2] & 0xff);
-				cpuvendor += (char)((statcpuid[2] & 0xff00) >> 8);
-				cpuvendor += (char)((statcpuid[2] & 0xff0000) >> 16);
-				cpuvendor += (char)((statcpuid[2] & 0xff000000) >> 24);
+				cpuvendor += (char)(vendorcpuid[1] & 0xff);
+				cpuvendor += (char)((vendorcpuid[1] & 0xff00) >> 8);
+				cpuvendor += (char)((vendorcpuid[1] & 0xff0000) >> 16);
+				cpuvendor += (char)((vendorcpuid[1] & 0xff000000) >> 24);
+				cpuvendor += (char)(vendorcpuid[3] & 0xff);
+				cpuvendor += (char)((vendorcpuid[3] & 0xff00) >> 8);
+				cpuvendor += (char)((vendorcpuid[3] & 0xff0000) >> 16);
+				cpuvendor += (char)((vendorcpuid[3] & 0xff000000) >> 24);
+				cpuvendor += (char)(vendorcpuid[2] & 0xff);
+				cpuvendor += (char)((vendorcpuid[2] & 0xff00) >> 8);
+				cpuvendor += (char)((vendorcpuid[2] & 0xff0000) >> 16);
+				cpuvendor += (char)((vendorcpuid[2] & 0xff000000) >> 24);
 
 				if (cpuvendor.Contains("AMD"))
 					amd = true;
@@ -193,19 +193,19 @@ namespace Ixledor.DriverDbClient
 			int[] cpuid = Ixledor.Library.Cpu.CpuID(1);
 			if (cpuid.Length == 4)
 			{
-				int statfamily = ((cpuid[0] & 0xf00) >> 8);
-				int statextendedFamily = ((cpuid[0] & 0xf00000) >> 20);
-				int statmodel = ((cpuid[0] & 0xf0) >> 4);
-				int statextendedModel = ((cpuid[0] & 0xf0000) >> 16);
-				if (!amd || statfamily == 15)
+				int family = ((cpuid[0] & 0xf00) >> 8);
+				int extendedFamily = ((cpuid[0] & 0xf00000) >> 20);
+				int model = ((cpuid[0] & 0xf0) >> 4);
+				int extendedModel = ((cpuid[0] & 0xf0000) >> 16);
+				if (!amd || family == 15)
 				{
-					cpumodel = String.Format("{0:X4}", statmodel + (statextendedModel << 4));
-					cpufamily = String.Format("{0:X4}", statfamily + statextendedFamily);
+					cpumodel = String.Format("{0:X4}", model + (extendedModel << 4));
+					cpufamily = String.Format("{0:X4}", family + extendedFamily);
 				}
 				else
 				{
-					cpumodel = String.Format("{0:X4}", statmodel);
-					cpufamily = String.Format("{0:X4}", statfamily);
+					cpumodel = String.Format("{0:X4}", model);
+					cpufamily = String.Format("{0:X4}", family);
 				}
 				cpustepping = String.Format("{0:X1}", cpuid[0] & 0xf);
 			}
