@@ -23,11 +23,11 @@ namespace CookComputing.XmlRpc
 	{
 		public string Url { get; set; }
 
-		// methodName is the .NET method of this class; the call goes out under its XmlRpcMethod name
+		// methodName is the .NET method of this class; the call goes out under the XmlRpcMethod name of the interface method it implements
 		public object Invoke(string methodName, params object[] parameters)
 		{
 			MethodInfo method = GetType().GetMethod(methodName);
-			var attribute = method.GetCustomAttribute<XmlRpcMethodAttribute>() ?? GetType().GetInterfaces()
+			var attribute = GetType().GetInterfaces()
 				.Select(i => GetType().GetInterfaceMap(i))
 				.SelectMany(map => map.TargetMethods.Zip(map.InterfaceMethods, (target, declared) => target == method ? declared.GetCustomAttribute<XmlRpcMethodAttribute>() : null))
 				.First(a => a != null);
