@@ -75,8 +75,9 @@ public class ReportTests
 		Assert.Equal("reportList", sent.Name);
 		Assert.Equal(new[] { "0", "1169" }, sent.Elements("reportData").Select(r => r.Element("resultCode").Value));
 		Assert.Equal(@"PCI\VEN_8086&DEV_4238", sent.Elements("reportData").Last().Element("dev").Element("id").Value);
-		Assert.Empty(Save().reports);
-		Assert.InRange(Save().lastReport, DateTime.Now.AddMinutes(-1), DateTime.Now);
+		var save = Save();
+		Assert.Empty(save.reports);
+		Assert.InRange(save.lastReport, DateTime.Now.AddMinutes(-1), DateTime.Now);
 	}
 
 	[Fact]
@@ -102,7 +103,8 @@ public class ReportTests
 		Saved(8);
 		DateTime lastReport = Save().lastReport;
 		DDBReportManager.AddSuccessfulStart().Join();
-		Assert.Equal(2, Save().reports.Count);
-		Assert.Equal(lastReport, Save().lastReport);
+		var save = Save();
+		Assert.Equal(2, save.reports.Count);
+		Assert.Equal(lastReport, save.lastReport);
 	}
 }
